@@ -83,7 +83,7 @@ public sealed class BannerTemplate : QuotationPdfTemplate
                     lines.Add("GSTIN: " + quotation.BusinessGstin);
                 }
 
-                PdfKit.ContactLines(business, quotation.BusinessPhone, lines, 7.5f, Mint, "#FBBF24", isBanner: true);
+                PdfKit.ContactLines(business, quotation.BusinessPhone, lines, 7.5f, Mint, "#FBBF24", inline: true);
             });
         });
 
@@ -97,7 +97,7 @@ public sealed class BannerTemplate : QuotationPdfTemplate
                     to.Item().Text("BILLED TO").Bold().FontSize(8).FontColor(Teal);
                     to.Item().PaddingTop(2).Text(quotation.CustomerName).Bold().FontSize(11);
                     to.Item().Text(PdfKit.WithLineOneComma(quotation.CustomerAddress));
-                    PdfKit.ContactLines(to, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9f, Mute, isBanner: true);
+                    PdfKit.ContactLines(to, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9f, Muted, inline: true);
                 });
                 // A 12-point spacer between the billed-to panel and the 190-point date tile; the
                 // panel takes the rest of the width.

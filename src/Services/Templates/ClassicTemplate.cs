@@ -215,7 +215,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
 
                             details.Item()
                                 .Text(
-                                    quotation.BusinessAddress.WithLineOneComma())
+                                    PdfKit.WithLineOneComma(quotation.BusinessAddress))
                                 .FontSize(8.5f)
                                 .FontColor("#E2E8F0");
 
@@ -399,7 +399,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
             .FontSize(9);
 
         card.Item()
-            .Text(quotation.CustomerAddress.WithLineOneComma())
+            .Text(PdfKit.WithLineOneComma(quotation.CustomerAddress))
             .FontSize(8);
 
         var hasPhone = !string.IsNullOrWhiteSpace(quotation.CustomerPhone);

@@ -93,7 +93,7 @@ public sealed class FormalTemplate : QuotationPdfTemplate
                 to.Item().Text(quotation.CustomerName).Bold().FontSize(11);
                 to.Item().Text(PdfKit.WithLineOneComma(quotation.CustomerAddress));
                 PdfKit.ContactLines(to, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation),
-                    boldLabels: true);
+                    boldPhone: true);
             });
 
             // RowBackground and AltRowBackground are both White, so the table has no zebra

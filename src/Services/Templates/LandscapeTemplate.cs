@@ -40,7 +40,7 @@ public sealed class LandscapeTemplate : QuotationPdfTemplate
         page.Size(PageSizes.A4.Landscape());
         page.Margin(26);
         page.PageColor(White);
-        page.DefaultTextStyle(s => s.FontSize(8.5f).FontColor(NearBlack));
+        page.DefaultTextStyle(s => s.FontSize(8.5f).FontColor(Ink));
 
         page.Header().Column(header =>
         {
@@ -60,7 +60,7 @@ public sealed class LandscapeTemplate : QuotationPdfTemplate
                 {
                     business.Item().Text(quotation.BusinessName).FontSize(17).Bold().FontColor(DeepPlum);
                     if (!string.IsNullOrWhiteSpace(quotation.BusinessTagline))
-                        business.Item().Text(quotation.BusinessTagline).Italic().FontColor(SlateText);
+                        business.Item().Text(quotation.BusinessTagline).Italic().FontColor(Muted);
                     // The header gives the address a single line, so line breaks become spaces.
                     business.Item().Text(PdfKit.WithLineOneComma(quotation.BusinessAddress).Replace("\n", " "));
                     // GSTIN is added to the business contacts only when it has non-blank text;
@@ -68,8 +68,8 @@ public sealed class LandscapeTemplate : QuotationPdfTemplate
                     var others = PdfKit.BusinessOthers(quotation);
                     if (!string.IsNullOrWhiteSpace(quotation.BusinessGstin))
                         others.Add($"GSTIN: {quotation.BusinessGstin}");
-                    PdfKit.ContactLines(business, quotation.BusinessPhone, others, 8f, SlateText,
-                        Black, underlinePhone: true);
+                    PdfKit.ContactLines(business, quotation.BusinessPhone, others, 8f, Muted,
+                        Black, boldPhone: true);
                 });
 
                 // The fixed 200-point title block takes its width first, and the business column
@@ -102,7 +102,7 @@ public sealed class LandscapeTemplate : QuotationPdfTemplate
                 {
                     contact.Item().Text("CUSTOMER CONTACT").Bold().FontSize(7.5f).FontColor(Plum);
                     PdfKit.ContactLines(contact, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9f,
-                        NearBlack, Black, false, false, true, Black);
+                        Ink, Black, false, false, true, Black);
                 });
                 row.ConstantItem(8);
                 row.RelativeItem().Background(SoftPlum).Border(1).BorderColor(PlumLine).Padding(8).Column(meta =>
@@ -154,7 +154,7 @@ public sealed class LandscapeTemplate : QuotationPdfTemplate
                 row.ConstantItem(16);
                 row.RelativeItem().Background(SoftPlum).Padding(10).Column(totals =>
                 {
-                    PdfKit.TotalsLines(totals, context, SlateText, PlumLine, DeepPlum, 9f);
+                    PdfKit.TotalsLines(totals, context, Muted, PlumLine, DeepPlum, 9f);
                 });
 
                 row.ConstantItem(16);

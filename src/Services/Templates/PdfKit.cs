@@ -104,9 +104,9 @@ namespace Quotation_Generator.Services.Templates
         /// lines). The dash and number use the phone color; <paramref name="boldPhone"/>
         /// bolds them.
         /// </summary>
-        public static void PhoneLine(IContainer container, string phone, string? trailingText,
+        public static void PhoneLine(this IContainer container, string phone, string? trailingText,
             float fontSize, string textColor, string phoneColor, string iconColor,
-            bool boldPhone, bool centered = false)
+            bool boldPhone = false, bool centered = false)
         {
             // For example, at 10pt the line is 12pt high and the icon 12.5pt, so the box is
             // 12.5pt. The text is then padded down by 0.25pt to center it against the icon.
@@ -163,8 +163,8 @@ namespace Quotation_Generator.Services.Templates
         /// </para>
         /// </summary>
         public static void ContactLines(ColumnDescriptor column, string? phone,
-            IReadOnlyList<string> others, float fontSize, string textColor, string iconColor,
-            bool inline, bool centered = false, bool boldPhone = false, string? phoneColor = null)
+            IReadOnlyList<string> others, float fontSize = 9f, string textColor = Muted, string iconColor = Black,
+            bool inline = false, bool centered = false, bool boldPhone = false, string? phoneColor = null)
         {
             void PlainLine(string text)
             {
@@ -385,7 +385,7 @@ namespace Quotation_Generator.Services.Templates
         {
             IContainer cell = container.Background(style.HeaderBackground);
 
-            if (style.Lines == TableLines.All)
+            if (style.Lines == TableLines.Grid)
                 cell = cell.Border(1f).BorderColor(style.HeaderLineColor ?? style.LineColor);
             else if (style.Lines == TableLines.Horizontal)
                 cell = cell.BorderBottom(1.2f).BorderColor(style.HeaderForeground);
@@ -400,7 +400,7 @@ namespace Quotation_Generator.Services.Templates
         {
             IContainer cell = container.Background(background);
 
-            if (style.Lines == TableLines.All)
+            if (style.Lines == TableLines.Grid)
                 cell = cell.Border(1f).BorderColor(style.LineColor);
             else if (style.Lines == TableLines.Horizontal)
                 cell = cell.BorderBottom(0.6f).BorderColor(style.LineColor);

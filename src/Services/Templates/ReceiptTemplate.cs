@@ -70,7 +70,7 @@ public sealed class ReceiptTemplate : QuotationPdfTemplate
             column.Item().Text(quotation.CustomerName);
             column.Item().Text(WithLineOneComma(quotation.CustomerAddress));
             ContactLines(column, quotation.CustomerPhone, CustomerOthers(quotation),
-                9f, "#000000", "#000000", indented: true, factAlign: false);
+                9f, "#000000", "#000000", inline: true, centered: false);
 
             Dashes(column, '-');
             foreach (var item in quotation.Items)
@@ -127,7 +127,7 @@ public sealed class ReceiptTemplate : QuotationPdfTemplate
             }
 
             Dashes(column, '-');
-            SignatureBlock(column, context, "#000000", signatureWidth: 140);
+            SignatureBlock(column, context, "#000000", ruleWidth: 140);
         });
 
         page.Footer().AlignCenter().Text(text =>

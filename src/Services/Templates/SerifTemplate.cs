@@ -139,8 +139,8 @@ public sealed class SerifTemplate : QuotationPdfTemplate
                 row.ConstantItem(20);
                 row.ConstantItem(225).Column(right =>
                 {
-                    PdfKit.TotalsLines(right, context, labelColor: "#57534E", ruleColor: Rule, doubleRuleColor: Gold);
-                    PdfKit.SignatureBlock(right, context, color: Dark, lineWidth: 140);
+                    PdfKit.TotalsLines(right, context, labelColor: "#57534E", lineColor: Rule, grandColor: Gold);
+                    PdfKit.SignatureBlock(right, context, accentColor: Dark, ruleWidth: 140);
                 });
             });
         });

@@ -18,7 +18,7 @@ public sealed record TableStyle
     /// This is left null by default so it can mean no separate header line color.
     /// </summary>
     public string? HeaderLineColor { get; init; }
-    public TableLines Lines { get; init; } = TableLines.All;
+    public TableLines Lines { get; init; } = TableLines.Grid;
     public bool Compact { get; init; }
     public float HeaderFontSize { get; init; } = 8.2f;
     public float BodyFontSize { get; init; } = 10.5f;
