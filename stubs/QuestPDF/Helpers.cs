@@ -1,4 +1,5 @@
-// Stand-in for QuestPDF, which no registry here serves: page sizes in points.
+// Stand-in for QuestPDF, which no registry here serves: page sizes in points, and the colour
+// class that a template imports.
 namespace QuestPDF.Helpers;
 
 public sealed class PageSize
@@ -22,6 +23,7 @@ public static class PageSizes
     public static PageSize A4 { get; } = new(595.28f, 841.89f);
 }
 
+/// <summary>Named by a template's using static; none of its colours is called.</summary>
 public static class Colors
 {
 }
