@@ -94,17 +94,15 @@ public sealed class PageDescriptor
 
     private double ContentWidth => PageSize.Width - _left - _right;
 
-    private double ContentHeight(LayoutContext context) =>
-        PageSize.Height - _top - _bottom
-        - _header.Measure(context, ContentWidth).Height
-        - _footer.Measure(context, ContentWidth).Height;
-
     internal IEnumerable<Element> Paginate(LayoutContext context)
     {
+        double height = PageSize.Height - _top - _bottom
+                        - _header.Measure(context, ContentWidth).Height
+                        - _footer.Measure(context, ContentWidth).Height;
         Element? rest = _content;
         while (rest is not null)
         {
-            (var fit, rest) = rest.Split(context, ContentWidth, ContentHeight(context), force: true);
+            (var fit, rest) = rest.Split(context, ContentWidth, height, force: true);
             yield return fit!;
         }
     }
@@ -118,7 +116,8 @@ public sealed class PageDescriptor
         context.Graphics.DrawRectangle(Paint.Brush(_color), sheet);
         _background.Draw(context, sheet);
         _header.Draw(context, new XRect(_left, _top, ContentWidth, headerHeight));
-        content.Draw(context, new XRect(_left, _top + headerHeight, ContentWidth, ContentHeight(context)));
+        content.Draw(context, new XRect(_left, _top + headerHeight, ContentWidth,
+            PageSize.Height - _top - _bottom - headerHeight - footerHeight));
         _footer.Draw(context, new XRect(_left, PageSize.Height - _bottom - footerHeight, ContentWidth, footerHeight));
         _foreground.Draw(context, sheet);
     }
