@@ -931,6 +931,8 @@ namespace Quotation_Generator
                 Task completedTask = await Task.WhenAny(renderTask, Task.Delay(PdfRenderTimeout));
                 if (!ReferenceEquals(completedTask, renderTask))
                 {
+                    // The render cannot be stopped, so its late file is removed once it finishes.
+                    _ = renderTask.ContinueWith(_ => TryDeleteFile(temporaryPdfPath), TaskScheduler.Default);
                     throw new TimeoutException(
                         $"PDF generation did not finish within {PdfRenderTimeout.TotalSeconds:0} seconds.");
                 }
@@ -972,7 +974,8 @@ namespace Quotation_Generator
             finally
             {
                 // Restoring again is harmless, since it only reapplies the saved values. The temp
-                // file is removed when the move did not happen, including after a timeout.
+                // file is removed when the move did not happen; after a timeout, the continuation
+                // above removes it too.
                 RestoreExportButtonState();
                 TryDeleteFile(temporaryPdfPath);
             }

@@ -626,10 +626,11 @@ namespace Quotation_Generator.Services.Templates
             float fontSize = Math.Clamp(diagonal / (Math.Max(1, text.Length) * 0.62f), 24f, 150f);
             float boxHeight = fontSize * 1.4f;
 
-            // A rotated element's layout box no longer matches its visual extent, so the
-            // unconstrained text box is placed at an offset that centers it on the page.
-            float offsetX = (pageWidth - diagonal) / 2f;
-            float offsetY = (pageHeight - boxHeight) / 2f;
+            // Rotate pivots on the box's top-left corner, so that corner is placed where the
+            // rotated box's center lands on the page's center.
+            double radians = angle * Math.PI / 180d;
+            float offsetX = pageWidth / 2f - (float)(diagonal / 2f * Math.Cos(radians) + boxHeight / 2f * Math.Sin(radians));
+            float offsetY = pageHeight / 2f - (float)(boxHeight / 2f * Math.Cos(radians) - diagonal / 2f * Math.Sin(radians));
 
             container
                 .Unconstrained()
