@@ -1,11 +1,14 @@
+using System.Windows;
+using System.Windows.Threading;
+
 namespace Quotation_Generator
 {
     /// <summary>
     /// Interaction logic for App.xaml
     /// </summary>
-    public partial class App : System.Windows.Application
+    public partial class App : Application
     {
-        private void Application_Startup(object sender, System.Windows.StartupEventArgs e)
+        private void Application_Startup(object sender, StartupEventArgs e)
         {
             // Keep unexpected UI-thread errors inside the desktop app instead of crashing the host.
             DispatcherUnhandledException += App_DispatcherUnhandledException;
@@ -19,16 +22,16 @@ namespace Quotation_Generator
 
         private void App_DispatcherUnhandledException(
             object sender,
-            System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+            DispatcherUnhandledExceptionEventArgs e)
         {
             // Marking the exception handled keeps the dispatcher running, so the app continues
             // after showing the message.
             e.Handled = true;
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "An unexpected error occurred.\n\n" + e.Exception.Message,
                 "Quotation Generator",
-                System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Error);
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
         }
     }
 }

@@ -1,11 +1,18 @@
+using Microsoft.Win32;
 using System;
+using System.IO;
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Quotation_Generator.Models;
+using Quotation_Generator.Services;
 
 namespace Quotation_Generator
 {
-    public partial class BusinessProfileWindow : System.Windows.Window
+    public partial class BusinessProfileWindow : Window
     {
-        private readonly Quotation_Generator.Services.BusinessProfileService _profileService;
+        private readonly BusinessProfileService _profileService;
         private string? _logoPath;
         private string? _signaturePath;
         private string? _stampPath;
@@ -29,22 +36,22 @@ namespace Quotation_Generator
             "9. The final invoice will be based on the actual items supplied and the applicable taxes at the time of billing.\n" +
             "10. Any special terms agreed in writing between the customer and seller will take precedence over these general terms.";
 
-        public Quotation_Generator.Models.BusinessProfile SavedProfile { get; private set; }
+        public BusinessProfile SavedProfile { get; private set; }
 
         public bool ProfileDeleted { get; private set; }
 
-        public BusinessProfileWindow(Quotation_Generator.Services.BusinessProfileService profileService)
+        public BusinessProfileWindow(BusinessProfileService profileService)
         {
             InitializeComponent();
             _profileService = profileService;
             LoadProfile();
         }
 
-        private void BusinessProfileWindow_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        private void BusinessProfileWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // Keep the editor inside the available screen work area.
-            double availableHeight = System.Windows.SystemParameters.WorkArea.Height;
-            double availableWidth = System.Windows.SystemParameters.WorkArea.Width;
+            double availableHeight = SystemParameters.WorkArea.Height;
+            double availableWidth = SystemParameters.WorkArea.Width;
             // The maximum size leaves a 20-pixel margin but never drops below the minimum size. On
             // a work area 700 pixels high this gives max(480, 680) = 680, so the 820-pixel default
             // height is reduced to 680.
@@ -93,11 +100,11 @@ namespace Quotation_Generator
             }
         }
 
-        private static void UpdateAssetDisplay(string? relativePath, System.Windows.Controls.TextBlock target)
+        private static void UpdateAssetDisplay(string? relativePath, TextBlock target)
         {
             target.Text = string.IsNullOrWhiteSpace(relativePath)
                 ? "Not selected"
-                : System.IO.Path.GetFileName(relativePath);
+                : Path.GetFileName(relativePath);
         }
 
         /// <summary>
@@ -108,10 +115,10 @@ namespace Quotation_Generator
         /// </summary>
         private string? ChooseImageFile()
         {
-            var dialog = new Microsoft.Win32.OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Title = "Select Logo / Signature / Stamp Image",
-                Filter = Quotation_Generator.Services.BusinessProfileService.ImageFileDialogFilter,
+                Filter = BusinessProfileService.ImageFileDialogFilter,
                 Multiselect = false,
                 CheckFileExists = true,
                 CheckPathExists = true
@@ -123,8 +130,8 @@ namespace Quotation_Generator
                 return null;
             }
 
-            if (!Quotation_Generator.Services.BusinessProfileService.IsSupportedImageExtension(
-                System.IO.Path.GetExtension(dialog.FileName)))
+            if (!BusinessProfileService.IsSupportedImageExtension(
+                Path.GetExtension(dialog.FileName)))
             {
                 ProfileDialogWindow.ShowMessage(this, "Unsupported Image",
                     "Please select a PNG, JPG, JPEG, BMP or GIF image.",
@@ -132,7 +139,7 @@ namespace Quotation_Generator
                 return null;
             }
 
-            var fileInfo = new System.IO.FileInfo(dialog.FileName);
+            var fileInfo = new FileInfo(dialog.FileName);
             if (fileInfo.Length > MaxAssetFileBytes)
             {
                 ProfileDialogWindow.ShowMessage(this, "Image Too Large",
@@ -149,7 +156,7 @@ namespace Quotation_Generator
         /// field the button owns. A cancelled or rejected pick leaves both the field and the label
         /// unchanged.
         /// </summary>
-        private void SelectAsset(ref string? selectedSourcePath, System.Windows.Controls.TextBlock fileNameLabel)
+        private void SelectAsset(ref string? selectedSourcePath, TextBlock fileNameLabel)
         {
             var selected = ChooseImageFile();
             if (selected is null)
@@ -158,20 +165,20 @@ namespace Quotation_Generator
             }
 
             selectedSourcePath = selected;
-            fileNameLabel.Text = System.IO.Path.GetFileName(selected);
+            fileNameLabel.Text = Path.GetFileName(selected);
         }
 
-        private void UploadLogoButton_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void UploadLogoButton_Click(object sender, RoutedEventArgs e)
         {
             SelectAsset(ref _selectedLogoSourcePath, LogoFileNameText);
         }
 
-        private void UploadSignatureButton_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void UploadSignatureButton_Click(object sender, RoutedEventArgs e)
         {
             SelectAsset(ref _selectedSignatureSourcePath, SignatureFileNameText);
         }
 
-        private void UploadStampButton_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void UploadStampButton_Click(object sender, RoutedEventArgs e)
         {
             SelectAsset(ref _selectedStampSourcePath, StampFileNameText);
         }
@@ -221,7 +228,7 @@ namespace Quotation_Generator
             var secondLine = BusinessAddressLine2TextBox.Text.Trim();
             return string.IsNullOrWhiteSpace(secondLine)
                 ? firstLine
-                : firstLine + System.Environment.NewLine + secondLine;
+                : firstLine + Environment.NewLine + secondLine;
         }
 
         /// <summary>
@@ -232,35 +239,35 @@ namespace Quotation_Generator
             => text.All(char.IsAsciiDigit);
 
         private void BusinessPhoneTextBox_PreviewTextInput(object sender,
-            System.Windows.Input.TextCompositionEventArgs e)
+            TextCompositionEventArgs e)
         {
             // Reject non-digit characters at input time.
             e.Handled = !IsDigitsOnly(e.Text);
         }
 
         private void BusinessPhoneTextBox_PreviewKeyDown(object sender,
-            System.Windows.Input.KeyEventArgs e)
+            KeyEventArgs e)
         {
             // The space key does not reach PreviewTextInput, so block it here.
-            if (e.Key == System.Windows.Input.Key.Space)
+            if (e.Key == Key.Space)
             {
                 e.Handled = true;
             }
         }
 
         private void BusinessPhoneTextBox_Pasting(object sender,
-            System.Windows.DataObjectPastingEventArgs e)
+            DataObjectPastingEventArgs e)
         {
             // A paste is cancelled unless it is plain Unicode text made only of digits after
             // trimming.
-            if (e.DataObject.GetData(System.Windows.DataFormats.UnicodeText)
+            if (e.DataObject.GetData(DataFormats.UnicodeText)
                 is not string pasted || !IsDigitsOnly(pasted.Trim()))
             {
                 e.CancelCommand();
             }
         }
 
-        private void SaveButton_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             // Only the name and Address Line 1 are required. Focus moves to the first of these
             // that is blank.
@@ -303,7 +310,7 @@ namespace Quotation_Generator
                 _signaturePath = SaveAssetSelection("signature", _signaturePath, _selectedSignatureSourcePath);
                 _stampPath = SaveAssetSelection("stamp", _stampPath, _selectedStampSourcePath);
 
-                var profile = new Quotation_Generator.Models.BusinessProfile
+                var profile = new BusinessProfile
                 {
                     BusinessName = BusinessNameTextBox.Text.Trim(),
                     BusinessTagline = BusinessTaglineTextBox.Text.Trim(),
@@ -339,7 +346,7 @@ namespace Quotation_Generator
             }
         }
 
-        private void DeleteProfileButton_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void DeleteProfileButton_Click(object sender, RoutedEventArgs e)
         {
             // Existence is checked again at click time because the profile could have been removed
             // after the window opened.
@@ -367,7 +374,7 @@ namespace Quotation_Generator
                 // After a delete, SavedProfile is an empty profile rather than null, and
                 // ProfileDeleted tells the caller to treat it as removed instead of as a saved
                 // profile.
-                SavedProfile = new Quotation_Generator.Models.BusinessProfile();
+                SavedProfile = new BusinessProfile();
                 ProfileDeleted = true;
                 BusinessNameTextBox.Clear();
                 BusinessTaglineTextBox.Clear();
@@ -406,6 +413,6 @@ namespace Quotation_Generator
             }
         }
 
-        private void CancelButton_Click(object sender, System.Windows.RoutedEventArgs e) => Close();
+        private void CancelButton_Click(object sender, RoutedEventArgs e) => Close();
     }
 }
