@@ -54,7 +54,7 @@ public sealed class CardsTemplate : QuotationPdfTemplate
         // The grey page colour is what makes the white cards stand out; every card sets a white
         // background explicitly.
         page.PageColor(PageGrey);
-        page.DefaultTextStyle(x => x.FontSize(9).FontColor("#1F2937"));
+        page.DefaultTextStyle(x => x.FontSize(9).FontColor(Ink));
 
         // ── Header card: indigo left bar, logo outside the invoice title pill.
         page.Header().Row(row =>
@@ -63,7 +63,7 @@ public sealed class CardsTemplate : QuotationPdfTemplate
             // 150-point title pill.
             row.RelativeItem(1)
                 .BorderLeft(4).BorderColor(Indigo)
-                .Background("#FFFFFF")
+                .Background(White)
                 .Padding(10)
                 .Row(business =>
                 {
@@ -79,7 +79,7 @@ public sealed class CardsTemplate : QuotationPdfTemplate
                     {
                         name.Item().Text(q.BusinessName).Bold().FontSize(13);
                         if (!string.IsNullOrWhiteSpace(q.BusinessTagline))
-                            name.Item().Text(q.BusinessTagline).Italic().FontColor("#64748B");
+                            name.Item().Text(q.BusinessTagline).Italic().FontColor(Muted);
                         // The header is kept compact by putting the whole business address on one
                         // line; the billed-to card keeps its line breaks.
                         name.Item().Text(PdfKit.WithLineOneComma(q.BusinessAddress).Replace("\n", " ")).FontSize(8);
@@ -88,7 +88,7 @@ public sealed class CardsTemplate : QuotationPdfTemplate
                         var others = PdfKit.BusinessOthers(q);
                         if (!string.IsNullOrWhiteSpace(q.BusinessGstin))
                             others.Add("GSTIN: " + q.BusinessGstin);
-                        PdfKit.ContactLines(name, q.BusinessPhone, others, 7.5f, "#64748B", "#000000", true, false, false, null);
+                        PdfKit.ContactLines(name, q.BusinessPhone, others, 7.5f, Muted, Black, true, false, false, null);
                     });
                 });
 
@@ -96,10 +96,10 @@ public sealed class CardsTemplate : QuotationPdfTemplate
 
             row.ConstantItem(150).Background(Indigo).Padding(10).Column(title =>
             {
-                title.Item().Text("QUOTATION").Bold().FontSize(17).FontColor("#FFFFFF");
+                title.Item().Text("QUOTATION").Bold().FontSize(17).FontColor(White);
                 title.Item().PaddingTop(4).Text(q.QuotationNumber).Bold().FontColor(SoftIndigo);
-                title.Item().Text($"Date: {PdfKit.Date(q.QuotationDate)}").FontColor("#FFFFFF");
-                title.Item().Text($"Valid upto: {PdfKit.Date(q.ValidUpto)}").FontColor("#FFFFFF");
+                title.Item().Text($"Date: {PdfKit.Date(q.QuotationDate)}").FontColor(White);
+                title.Item().Text($"Valid upto: {PdfKit.Date(q.ValidUpto)}").FontColor(White);
             });
         });
 
@@ -114,12 +114,12 @@ public sealed class CardsTemplate : QuotationPdfTemplate
             column.Spacing(5);
 
             // Billed-to card: indigo left rule, white body.
-            column.Item().BorderLeft(4).BorderColor(Indigo).Background("#FFFFFF").Padding(8).Column(to =>
+            column.Item().BorderLeft(4).BorderColor(Indigo).Background(White).Padding(8).Column(to =>
             {
                 to.Item().Text("BILLED TO").Bold().FontSize(7.5f).FontColor(Indigo);
                 to.Item().Text(q.CustomerName).Bold().FontSize(11);
                 to.Item().Text(PdfKit.WithLineOneComma(q.CustomerAddress));
-                PdfKit.ContactLines(to, q.CustomerPhone, PdfKit.CustomerOthers(q), 9f, "#64748B", "#000000", true, false, false, null);
+                PdfKit.ContactLines(to, q.CustomerPhone, PdfKit.CustomerOthers(q), 9f, Muted, Black, true, false, false, null);
             });
 
             column.Item().Text("ITEMS").Bold().FontSize(8).FontColor(Indigo);
@@ -130,7 +130,7 @@ public sealed class CardsTemplate : QuotationPdfTemplate
             {
                 column.Item()
                     .BorderLeft(3).BorderColor(Indigo)
-                    .Background("#FFFFFF")
+                    .Background(White)
                     .PaddingVertical(6)
                     .PaddingHorizontal(10)
                     .Row(row =>
@@ -142,24 +142,24 @@ public sealed class CardsTemplate : QuotationPdfTemplate
                     {
                         // A null description prints as an empty line so that the card height stays
                         // consistent.
-                        detail.Item().Text(item.Description ?? string.Empty).Bold().FontSize(12).FontColor("#000000");
+                        detail.Item().Text(item.Description ?? string.Empty).Bold().FontSize(12).FontColor(Black);
                         detail.Item().PaddingTop(2)
                             .Text($"Qty {item.Quantity}   ×   ₹ {item.UnitPrice:N2}   ·   Tax {item.TaxPercent:0.##}%" +
                                   $"   ·   Discount ₹ {item.AppliedDiscount:N2}")
-                            .FontSize(9.5f).FontColor("#000000");
+                            .FontSize(9.5f).FontColor(Black);
                     });
 
                     // The amount column is 125 points wide, which leaves room for large totals at
                     // 13 points bold.
                     row.ConstantItem(125).AlignRight().AlignMiddle()
-                        .Text($"₹ {item.Amount:N2}").Bold().FontSize(13).FontColor("#000000");
+                        .Text($"₹ {item.Amount:N2}").Bold().FontSize(13).FontColor(Black);
                 });
             }
 
             // Totals and terms side by side.
             column.Item().PaddingTop(2).Row(row =>
             {
-                row.RelativeItem().Background("#FFFFFF").Padding(8).Column(left =>
+                row.RelativeItem().Background(White).Padding(8).Column(left =>
                 {
                     left.Spacing(3);
                     // The terms heading appears only when there are terms, so an empty list leaves
@@ -186,9 +186,9 @@ public sealed class CardsTemplate : QuotationPdfTemplate
                 row.ConstantItem(200).Column(right =>
                 {
                     right.Item().Background(SoftIndigo).Padding(8).Column(totals =>
-                        PdfKit.TotalsLines(totals, context, "#1F2937", "#C7D2FE", Indigo, 9f));
+                        PdfKit.TotalsLines(totals, context, Ink, "#C7D2FE", Indigo, 9f));
 
-                    right.Item().PaddingTop(5).Background("#FFFFFF").Padding(5).Column(signature =>
+                    right.Item().PaddingTop(5).Background(White).Padding(5).Column(signature =>
                         PdfKit.SignatureBlock(signature, context, Indigo, 120f));
                 });
             });

@@ -54,7 +54,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
         page.PageColor(PageBackground);
         page.DefaultTextStyle(style => style
             .FontSize(8.5f)
-            .FontColor("#1F2937"));
+            .FontColor(Ink));
 
         page.Header().Element(container =>
             BuildHeader(
@@ -138,7 +138,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
         byte[]? logoBytes)
     {
         container
-            .Background("#17365D")
+            .Background(Navy)
             .Padding(12)
             .Height(94)
             .Row(row =>
@@ -147,7 +147,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
             {
                 row.ConstantItem(94)
                     .Height(94)
-                    .Background("#FFFFFF")
+                    .Background(White)
                     .Padding(4)
                     .AlignCenter()
                     .AlignMiddle()
@@ -176,7 +176,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                         .Text(quotation.BusinessName)
                         .Bold()
                         .FontSize(GetBusinessNameFontSize(quotation.BusinessName))
-                        .FontColor("#FFFFFF")
+                        .FontColor(White)
                         .AlignCenter();
 
                     // Counts the lines drawn in the details block. The address is always drawn, so
@@ -296,7 +296,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                         .Text("QUOTATION")
                         .Bold()
                         .FontSize(14)
-                        .FontColor("#FFFFFF");
+                        .FontColor(White);
 
                     title.Item()
                         .PaddingTop(4)
@@ -374,7 +374,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                 .PaddingBottom(2)
                 .Background(SoftOrange)
                 .Border(1)
-                .BorderColor("#CBD5E1")
+                .BorderColor(Border)
                 .Padding(7)
                 .Text(text =>
                 {
@@ -383,7 +383,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                         .FontColor(Orange);
 
                     text.Span(quotation.Reference)
-                        .FontColor("#1F2937");
+                        .FontColor(Ink);
                 });
         }
     }
@@ -419,9 +419,9 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                 quotation.CustomerPhone,
                 suffix is null ? null : "  |  " + suffix,
                 8f,
-                "#1F2937",
-                "#000000",
-                "#000000");
+                Ink,
+                Black,
+                Black);
         }
         else if (suffix is not null)
         {
@@ -454,7 +454,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                         $"{quotation.QuotationDate:dd-MM-yyyy}")
                     .FontSize(8)
                     .Bold()
-                    .FontColor("#000000");
+                    .FontColor(Black);
             });
 
         card.Item()
@@ -484,7 +484,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
     {
         container
             .Border(1)
-            .BorderColor("#CBD5E1")
+            .BorderColor(Border)
             .Background(background)
             .Padding(8)
             .Column(column =>
@@ -498,7 +498,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                     .Text(heading)
                     .Bold()
                     .FontSize(8.5f)
-                    .FontColor("#FFFFFF");
+                    .FontColor(White);
 
                 buildContent(column);
             });
@@ -535,8 +535,8 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
     {
         container
             .Border(1)
-            .BorderColor("#CBD5E1")
-            .Background("#FFFFFF")
+            .BorderColor(Border)
+            .Background(White)
             .Padding(7)
             .Table(table =>
             {
@@ -564,7 +564,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                     .Text("GRAND TOTAL")
                     .Bold()
                     .FontSize(9.2f)
-                    .FontColor("#FFFFFF");
+                    .FontColor(White);
 
                 // The grand total uses the same top border and colour as its label cell so the
                 // final row reads as one band.
@@ -578,7 +578,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                     .Text($"₹ {quotation.GrandTotal:N2}")
                     .Bold()
                     .FontSize(9.2f)
-                    .FontColor("#FFFFFF");
+                    .FontColor(White);
             });
 
         return container;
@@ -598,7 +598,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
         table.Cell()
             .Background(background)
             .Border(1)
-            .BorderColor("#CBD5E1")
+            .BorderColor(Border)
             .PaddingVertical(5)
             .PaddingHorizontal(7)
             .Text(label)
@@ -609,7 +609,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
         table.Cell()
             .Background(background)
             .Border(1)
-            .BorderColor("#CBD5E1")
+            .BorderColor(Border)
             .PaddingVertical(5)
             .PaddingHorizontal(7)
             .AlignRight()
@@ -637,7 +637,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                     .Text("TERMS & CONDITIONS")
                     .Bold()
                     .FontSize(8.6f)
-                    .FontColor("#FFFFFF");
+                    .FontColor(White);
 
                 foreach (var term in terms)
                 {
@@ -656,7 +656,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                             .Text(term.Text)
                             .Italic()
                             .FontSize(7.5f)
-                            .FontColor("#1F2937")
+                            .FontColor(Ink)
                             .LineHeight(1.12f)
                             .Justify();
                     });
@@ -673,7 +673,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
         column.Item()
             .BorderLeft(4)
             .BorderColor(Pink)
-            .Background("#FFFFFF")
+            .Background(White)
             .PaddingLeft(8)
             .PaddingVertical(5)
             .Text(text =>
@@ -683,7 +683,7 @@ public sealed class ClassicTemplate : QuotationPdfTemplate
                     .FontColor(Pink);
 
                 text.Span(notes)
-                    .FontColor("#1F2937");
+                    .FontColor(Ink);
             });
     }
 }

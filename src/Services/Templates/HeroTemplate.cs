@@ -48,7 +48,7 @@ public sealed class HeroTemplate : QuotationPdfTemplate
         page.Size(PageSizes.A4);
         page.Margin(30);
         page.PageColor(White);
-        page.DefaultTextStyle(style => style.FontSize(9).FontColor("#1F2937"));
+        page.DefaultTextStyle(style => style.FontSize(9).FontColor(Ink));
 
         page.Header().Row(row =>
         {
@@ -68,7 +68,7 @@ public sealed class HeroTemplate : QuotationPdfTemplate
                 name.Item().Text(quotation.BusinessName).FontSize(14).Bold().FontColor(Green);
                 if (!string.IsNullOrWhiteSpace(quotation.BusinessTagline))
                 {
-                    name.Item().Text(quotation.BusinessTagline).FontSize(8.5f).Italic().FontColor("#64748B");
+                    name.Item().Text(quotation.BusinessTagline).FontSize(8.5f).Italic().FontColor(Muted);
                 }
             });
 
@@ -109,7 +109,7 @@ public sealed class HeroTemplate : QuotationPdfTemplate
                     prepared.Item().Text(PdfKit.WithLineOneComma(quotation.CustomerAddress));
                     // The final argument is the only difference from the business card call; it is
                     // true for the customer and false for the business.
-                    PdfKit.ContactLines(prepared, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9, "#64748B", "#000000", true);
+                    PdfKit.ContactLines(prepared, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9, Muted, Black, true);
                 });
 
                 row.ConstantItem(12);
@@ -118,7 +118,7 @@ public sealed class HeroTemplate : QuotationPdfTemplate
                 {
                     prepared.Item().Text("PREPARED BY").FontSize(7.5f).Bold().FontColor(Green);
                     prepared.Item().Text(PdfKit.WithLineOneComma(quotation.BusinessAddress));
-                    PdfKit.ContactLines(prepared, quotation.BusinessPhone, PdfKit.BusinessOthers(quotation), 9, "#64748B", "#000000", false);
+                    PdfKit.ContactLines(prepared, quotation.BusinessPhone, PdfKit.BusinessOthers(quotation), 9, Muted, Black, false);
 
                     if (!string.IsNullOrWhiteSpace(quotation.BusinessGstin))
                     {
@@ -170,7 +170,7 @@ public sealed class HeroTemplate : QuotationPdfTemplate
                 // whatever width remains.
                 row.ConstantItem(210).Column(right =>
                 {
-                    PdfKit.TotalsLines(right, context, "#64748B", PaleLine, Green, 9);
+                    PdfKit.TotalsLines(right, context, Muted, PaleLine, Green, 9);
                     PdfKit.SignatureBlock(right, context, Green, 120);
                 });
             });

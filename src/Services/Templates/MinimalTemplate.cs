@@ -40,8 +40,8 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
 
         page.Size(PageSizes.A4);
         page.Margin(40);
-        page.PageColor("#FFFFFF");
-        page.DefaultTextStyle(x => x.FontSize(9).FontColor("#1F2937"));
+        page.PageColor(White);
+        page.DefaultTextStyle(x => x.FontSize(9).FontColor(Ink));
 
         page.Header().Column(header =>
         {
@@ -61,7 +61,7 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
                 {
                     name.Item().Text(quotation.BusinessName).Bold().FontSize(17);
                     if (!string.IsNullOrWhiteSpace(quotation.BusinessTagline))
-                        name.Item().Text(quotation.BusinessTagline).FontSize(8.5f).FontColor("#64748B");
+                        name.Item().Text(quotation.BusinessTagline).FontSize(8.5f).FontColor(Muted);
                 });
 
                 // A fixed 160 width keeps the title block right-aligned and stops a long business
@@ -69,7 +69,7 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
                 row.ConstantItem(160).Column(title =>
                 {
                     title.Item().AlignRight().Text("QUOTATION").Bold().FontSize(22).FontColor(Accent);
-                    title.Item().AlignRight().Text(quotation.QuotationNumber).FontSize(9).FontColor("#64748B");
+                    title.Item().AlignRight().Text(quotation.QuotationNumber).FontSize(9).FontColor(Muted);
                 });
             });
             // A filled 1.5-point-high strip draws the single accent rule under the header, with no
@@ -87,23 +87,23 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
                 // each address takes 1.5/4 of the remaining width.
                 row.RelativeItem(1.5f).Column(from =>
                 {
-                    from.Item().Text("FROM").FontSize(7).Bold().FontColor("#64748B");
+                    from.Item().Text("FROM").FontSize(7).Bold().FontColor(Muted);
                     from.Item().PaddingTop(3).Text(PdfKit.WithLineOneComma(quotation.BusinessAddress));
                     // Only the customer call passes true in the first flag position; the flags
                     // stay otherwise equal so both blocks render alike.
-                    PdfKit.ContactLines(from, quotation.BusinessPhone, PdfKit.BusinessOthers(quotation), 9f, "#64748B", "#000000", false, false, false, null);
+                    PdfKit.ContactLines(from, quotation.BusinessPhone, PdfKit.BusinessOthers(quotation), 9f, Muted, Black, false, false, false, null);
                     if (!string.IsNullOrWhiteSpace(quotation.BusinessGstin))
-                        from.Item().Text("GSTIN: " + quotation.BusinessGstin).FontColor("#64748B");
+                        from.Item().Text("GSTIN: " + quotation.BusinessGstin).FontColor(Muted);
                 });
 
                 row.ConstantItem(16);
 
                 row.RelativeItem(1.5f).Column(to =>
                 {
-                    to.Item().Text("BILLED TO").FontSize(7).Bold().FontColor("#64748B");
+                    to.Item().Text("BILLED TO").FontSize(7).Bold().FontColor(Muted);
                     to.Item().PaddingTop(3).Text(quotation.CustomerName).Bold().FontSize(11);
                     to.Item().Text(PdfKit.WithLineOneComma(quotation.CustomerAddress));
-                    PdfKit.ContactLines(to, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9f, "#64748B", "#000000", true, false, false, null);
+                    PdfKit.ContactLines(to, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9f, Muted, Black, true, false, false, null);
                 });
 
                 row.ConstantItem(16);
@@ -121,10 +121,10 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
             // Minimal owns its table look: white-on-white with hairlines only
             column.Item().Element(container => PdfKit.ItemsTable(container, quotation, new TableStyle
             {
-                HeaderBackground = "#FFFFFF",
+                HeaderBackground = White,
                 HeaderForeground = Accent,
-                RowBackground = "#FFFFFF",
-                AltRowBackground = "#FFFFFF",
+                RowBackground = White,
+                AltRowBackground = White,
                 LineColor = Line,
                 Lines = TableLines.Horizontal,
                 BodyFontSize = 10.5f,
@@ -141,7 +141,7 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
                     // label when the terms text is empty.
                     if (context.Terms.Count > 0)
                     {
-                        left.Item().Text("TERMS & CONDITIONS").FontSize(7.5f).Bold().FontColor("#64748B");
+                        left.Item().Text("TERMS & CONDITIONS").FontSize(7.5f).Bold().FontColor(Muted);
                         PdfKit.TermsList(left, context.Terms, Accent, 7.5f);
                     }
 
@@ -161,7 +161,7 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
                 {
                     // Totals come from the context, so the taxable amount is already clamped at
                     // zero.
-                    PdfKit.TotalsLines(right, context, "#64748B", Line, Accent, 9f);
+                    PdfKit.TotalsLines(right, context, Muted, Line, Accent, 9f);
                     PdfKit.SignatureBlock(right, context, Accent, 120f);
                 });
             });
@@ -178,7 +178,7 @@ public sealed class MinimalTemplate : QuotationPdfTemplate
     {
         column.Item().PaddingBottom(5).Column(meta =>
         {
-            meta.Item().Text(label).FontSize(7).Bold().FontColor("#64748B");
+            meta.Item().Text(label).FontSize(7).Bold().FontColor(Muted);
             meta.Item().Text(value).Bold().FontSize(10);
         });
     }

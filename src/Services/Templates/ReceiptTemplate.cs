@@ -53,7 +53,7 @@ public sealed class ReceiptTemplate : QuotationPdfTemplate
             // Black is passed for both the label and value colours so the receipt stays pure black
             // and white.
             ContactLines(column, quotation.BusinessPhone, BusinessOthers(quotation),
-                9f, "#000000", "#000000", false, true);
+                9f, Black, Black, false, true);
             if (!string.IsNullOrWhiteSpace(quotation.BusinessGstin))
             {
                 column.Item().AlignCenter().Text($"GSTIN: {quotation.BusinessGstin}");
@@ -70,7 +70,7 @@ public sealed class ReceiptTemplate : QuotationPdfTemplate
             column.Item().Text(quotation.CustomerName);
             column.Item().Text(WithLineOneComma(quotation.CustomerAddress));
             ContactLines(column, quotation.CustomerPhone, CustomerOthers(quotation),
-                9f, "#000000", "#000000", inline: true, centered: false);
+                9f, Black, Black, inline: true, centered: false);
 
             Dashes(column, '-');
             foreach (var item in quotation.Items)
@@ -115,10 +115,10 @@ public sealed class ReceiptTemplate : QuotationPdfTemplate
                 column.Item().Row(row =>
                 {
                     row.RelativeItem().Column(left => TermsList(left,
-                        context.Terms.Take(half).ToList(), "#000000", 6.8f));
+                        context.Terms.Take(half).ToList(), Black, 6.8f));
                     row.ConstantItem(12);
                     row.RelativeItem().Column(right => TermsList(right,
-                        context.Terms.Skip(half).ToList(), "#000000", 6.8f));
+                        context.Terms.Skip(half).ToList(), Black, 6.8f));
                 });
             }
             if (!string.IsNullOrWhiteSpace(quotation.Notes))
@@ -127,7 +127,7 @@ public sealed class ReceiptTemplate : QuotationPdfTemplate
             }
 
             Dashes(column, '-');
-            SignatureBlock(column, context, "#000000", ruleWidth: 140);
+            SignatureBlock(column, context, Black, ruleWidth: 140);
         });
 
         page.Footer().AlignCenter().Text(text =>

@@ -51,7 +51,7 @@ public sealed class SerifTemplate : QuotationPdfTemplate
                 otherParts.Add($"GSTIN: {quotation.BusinessGstin}");
             }
 
-            PdfKit.ContactLines(header, quotation.BusinessPhone, otherParts, 8.5f, "#57534E", "#000000", true, true);
+            PdfKit.ContactLines(header, quotation.BusinessPhone, otherParts, 8.5f, "#57534E", Black, true, true);
 
             // Two gold rules of unequal weight, 1.5 then 0.6 points with a 2-point gap, form the
             // double rule of this style.
@@ -88,7 +88,7 @@ public sealed class SerifTemplate : QuotationPdfTemplate
                     to.Item().Text("Quotation for").Italic().FontColor(Gold);
                     to.Item().Text(quotation.CustomerName).FontSize(12).Bold();
                     to.Item().Text(PdfKit.WithLineOneComma(quotation.CustomerAddress));
-                    PdfKit.ContactLines(to, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9, Dark, "#000000", true, false);
+                    PdfKit.ContactLines(to, quotation.CustomerPhone, PdfKit.CustomerOthers(quotation), 9, Dark, Black, true, false);
                 });
 
                 row.ConstantItem(190).Column(meta =>

@@ -5,15 +5,15 @@ namespace Quotation_Generator.Services.Templates;
 /// </summary>
 public sealed record TableStyle
 {
-    public string HeaderBackground { get; init; } = "#17365D";
-    public string HeaderForeground { get; init; } = "#FFFFFF";
-    public string RowBackground { get; init; } = "#FFFFFF";
+    public string HeaderBackground { get; init; } = Navy;
+    public string HeaderForeground { get; init; } = White;
+    public string RowBackground { get; init; } = White;
     /// <summary>
     /// The alternate row color gives banded rows by default; a template can set it equal to the row
     /// color to remove the bands.
     /// </summary>
     public string AltRowBackground { get; init; } = "#F1F5F9";
-    public string LineColor { get; init; } = "#CBD5E1";
+    public string LineColor { get; init; } = Border;
     /// <summary>
     /// This is left null by default so it can mean no separate header line color.
     /// </summary>
