@@ -803,7 +803,7 @@ namespace Quotation_Generator
             // items written to the PDF.
             QuotationTotals totals = QuotationTotals.Calculate(cleanedItems);
 
-            var quotation = new Quotation
+            return new Quotation
             {
                 BusinessName = _businessProfile.BusinessName.Trim(),
                 BusinessTagline = _businessProfile.BusinessTagline.Trim(),
@@ -828,8 +828,6 @@ namespace Quotation_Generator
                 TaxAmount = totals.Tax,
                 GrandTotal = totals.GrandTotal
             };
-
-            return quotation;
         }
 
         /// <summary>

@@ -95,8 +95,7 @@ namespace Quotation_Generator
                 ActivateWalletButton.IsEnabled = state.WalletBalance >= 30M;
 
                 // Requests are read from the service's local store, not from the sync result.
-                var requests = _walletService.LoadRequests();
-                RequestsDataGrid.ItemsSource = requests;
+                RequestsDataGrid.ItemsSource = _walletService.LoadRequests();
                 OwnerUpdateText.Text = string.IsNullOrWhiteSpace(state.LastOwnerAction)
                     ? "Server / Owner Update: No owner reset has been recorded for this Device ID."
                     : "Server / Owner Update: " + state.LastOwnerAction + (state.LastOwnerActionAt.HasValue ? $" ({state.LastOwnerActionAt.Value:dd-MM-yyyy HH:mm})" : string.Empty);
@@ -126,8 +125,7 @@ namespace Quotation_Generator
                     : "—";
                 ActivateWalletButton.IsEnabled = false;
 
-                var requests = _walletService.LoadRequests();
-                RequestsDataGrid.ItemsSource = requests;
+                RequestsDataGrid.ItemsSource = _walletService.LoadRequests();
                 OwnerUpdateText.Text = string.IsNullOrWhiteSpace(state.LastOwnerAction)
                     ? "Server / Owner Update: —"
                     : "Server / Owner Update: " + state.LastOwnerAction;

@@ -140,8 +140,7 @@ public partial class TemplateChooserWindow : Window
 
         // Stretch.Fill scales the 100 x 141 canvas into the 60 x 85 border; the ratios differ
         // slightly, so blocks are squeezed a little unevenly.
-        var viewbox = new Viewbox { Stretch = Stretch.Fill, Child = page };
-        return viewbox;
+        return new Viewbox { Stretch = Stretch.Fill, Child = page };
     }
 
     private string CurrentSelectionId => (TemplateList.SelectedItem as ListBoxItem)?.Tag as string;

@@ -24,7 +24,7 @@ namespace Quotation_Generator.Converters
 
             // A parse failure returns Binding.DoNothing, leaving the source value unchanged while
             // the user types.
-            return decimal.TryParse(text, System.Globalization.NumberStyles.Number, culture, out var parsed)
+            return decimal.TryParse(text, NumberStyles.Number, culture, out var parsed)
                 ? parsed
                 : Binding.DoNothing;
         }

@@ -29,8 +29,8 @@ public sealed class LandscapeTemplate : QuotationPdfTemplate
     /// <summary>
     /// Reported size must match the page.Size call in ComposePage, both being A4 turned landscape.
     /// </summary>
-    public override float PageWidth => (float)PageSizes.A4.Landscape().Width;
-    public override float PageHeight => (float)PageSizes.A4.Landscape().Height;
+    public override float PageWidth => PageSizes.A4.Landscape().Width;
+    public override float PageHeight => PageSizes.A4.Landscape().Height;
 
     protected override void ComposePage(PageDescriptor page, PdfContext context)
     {

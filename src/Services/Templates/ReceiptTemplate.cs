@@ -168,7 +168,7 @@ public sealed class ReceiptTemplate : QuotationPdfTemplate
     /// Preview blocks are given as percentages of the page and are centred around the 28–72 range,
     /// matching the narrow centred column.
     /// </summary>
-    public override System.Collections.Generic.IReadOnlyList<SketchBlock> Sketch { get; } =
+    public override IReadOnlyList<SketchBlock> Sketch { get; } =
     [
         new(28, 8, 44, 4, "#111827"),
         new(32, 15, 36, 2, "#6B7280"),
