@@ -30,8 +30,8 @@ public sealed class PdfContext
     public byte[]? Signature { get; }
     public byte[]? Stamp { get; }
 
-    /// <summary>Terms split into heading + body so templates can style the two parts distinctly.</summary>
-    public IReadOnlyList<(string Heading, string Body)> Terms { get; }
+    /// <summary>Terms split into number + text so templates can style the two parts distinctly.</summary>
+    public IReadOnlyList<(string Number, string Text)> Terms { get; }
 
     /// <summary>Amount GST is computed on (subtotal less invoice-level discount).</summary>
     public decimal TaxableAmount { get; }
